@@ -284,13 +284,15 @@ namespace LMANHelper.LogWorker
                     Helper.ManuelTimeStamp();
                 }
 
-                mut.ReleaseMutex();
-
 
             }
             catch (Exception e)
             {
                 Helper.LogIt(e.ToString());
+            }
+            finally
+            {
+                mut.ReleaseMutex();
             }
 
         }

@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using LMANHelper.LogWorker;
+using LMANHelper.MultiLanguageHelper;
+using LMANHelper.Parser;
+using Xunit;
+
+namespace LMANHelper.Tests
+{
+    public class SourceReceiverTests
+    {
+        const int Port = 51600;
+
+        static UdpReceiver StartSource(string brand, string model, BlockingCollection<StandartSyslog> received)
+        {
+            Configurations.con = Configurations.defaultConfig();
+            Configurations.con.SyslogServerPort = Port;
+            Configurations.con.SourcesToListen.Add(new ConfigParameters.IPAndPort()
+                { ServerName = "router", IPAddress = "127.0.0.1", ServerBrand = brand, ServerBrandModel = model });
+            Helper.isStarted = true;
+            var receiver = new UdpReceiver(ReceiverTypes.Source);
+            receiver.SyslogMessageReceived += (sender, message) => received.Add(message);
+            receiver.StartReceive();
+            return receiver;
+        }
+
+        static void Send(string from, string line)
+        {
+            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Parse(from), 0)))
+                udp.Send(Encoding.ASCII.GetBytes(line), line.Length, "127.0.0.1", Port);
+        }
+
+        [Theory]
+        [InlineData("Draytek", "Vigor2960", "<134>Jan 12 10:11:12 Vigor: WAN up", "WAN up")]
+        [InlineData("Xentino", "HSP500", "<134>HSP500;a;b;DATE=2026-12-18;TIME=10:11:12", "<134>HSP500;a;b;DATE=2026-12-18;TIME=10:11:12")]
+        [InlineData("Sundray", "Sundray NAC", "<134>user logged in", "user logged in")]
+        public void ListedSenderIsParsedByItsBrandOrModel(string brand, string model, string line, string text)
+        {
+            var received = new BlockingCollection<StandartSyslog>();
+            var receiver = StartSource(brand, model, received);
+            try
+            {
+                Send("127.0.0.1", line);
+                var message = Wait.Take(received);
+                Assert.Equal(new[] { "router", "127.0.0.1", text }, new[] { message.ServerName, message.ServerAddress, message.Message });
+            }
+            finally
+            {
+                receiver.StopReceive();
+            }
+        }
+
+        [Fact]
+        public void UnlistedSenderUnparsedLineAndStoppedServiceRaiseNothing()
+        {
+            var received = new BlockingCollection<StandartSyslog>();
+            var receiver = StartSource("Draytek", "", received);
+            try
+            {
+                Configurations.con.Language = "en";
+                Send("127.0.0.2", "<134>Jan 12 10:11:12 Vigor: from elsewhere");
+                Send("127.0.0.1", "no priority here");
+                Wait.Until(() => File.ReadAllText(Configurations.AppMainPath + "\\ServerLog.txt")
+                    .Contains(MLangHelper.GetTranslate("MessageHandlerForSource_ParseUnsuccessfull") + "no priority here"));
+                Helper.isStarted = false;
+                Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: before start");
+                System.Threading.Thread.Sleep(500);
+                Helper.isStarted = true;
+                Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: after start");
+                Assert.Equal("after start", Wait.Take(received).Message);
+                Assert.Empty(received);
+            }
+            finally
+            {
+                receiver.StopReceive();
+            }
+        }
+
+        [Fact]
+        public void FullTimestampBufferKeepsMessagesFlowingAndStopReturns()
+        {
+            var received = new BlockingCollection<StandartSyslog>();
+            var receiver = StartSource("Draytek", "", received);
+            Configurations.con.TimeStampMaxLineCountForFile = 2;
+            for (int i = 0; i < 6; i++)
+            {
+                Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: line " + i);
+                Wait.Take(received);
+            }
+            receiver.StopReceive();
+        }
+    }
+
+    public class ManagementChannelTests
+    {
+        readonly ConfigParameters.IPAndPort serverAddress = new ConfigParameters.IPAndPort() { IPAddress = "127.0.0.1", Port = 51601 };
+        readonly ConfigParameters.IPAndPort clientAddress = new ConfigParameters.IPAndPort() { IPAddress = "127.0.0.1", Port = 51602 };
+        readonly BlockingCollection<string> events = new BlockingCollection<string>();
+
+        UdpReceiver Start(ConfigParameters.IPAndPort address, ReceiverTypes type)
+        {
+            var r = new UdpReceiver(address, type);
+            string side = type + " ";
+            r.HearthBeatMessageReceived += (s, e) => events.Add(side + "heartbeat");
+            r.ClientConnectMessageReceived += (s, e) => events.Add(side + "client connect");
+            r.ClientDisconnectMessageReceived += (s, e) => events.Add(side + "client disconnect");
+            r.ServerConnectMessageReceived += (s, e) => events.Add(side + "server connect");
+            r.ServerDisconnectMessageReceived += (s, e) => events.Add(side + "server disconnect");
+            r.SyslogMessageReceived += (s, e) => events.Add(side + "syslog " + e.Message);
+            r.AuditMessageReceived += (s, e) => events.Add(side + "audit " + string.Join(",", r.parser.Parse_MACConfirmation(e)));
+            r.ErrorMessage += (s, e) => events.Add(side + "error " + e);
+            r.StartReceive();
+            return r;
+        }
+
+        void Expect(string ev, Action send)
+        {
+            send();
+            Assert.Equal(ev, Wait.Take(events));
+        }
+
+        [Fact]
+        public void ServiceAndUiExchangeFramedMessages()
+        {
+            Configurations.con = Configurations.defaultConfig();
+            Configurations.con.UIClient = clientAddress;
+            var server = Start(serverAddress, ReceiverTypes.ManagementServer);
+            var client = Start(clientAddress, ReceiverTypes.ManagementClient);
+            try
+            {
+                string macs = "00AABBCCDDEE" + Environment.NewLine + "112233445566";
+                Expect("ManagementServer client connect", () => client.SendClientConnectMessage(serverAddress));
+                Expect("ManagementServer heartbeat", () => client.SendHearthBeatMessage(serverAddress));
+                Expect("ManagementServer audit 00AABBCCDDEE,112233445566", () => client.SendAuditMessage(serverAddress, AuditType.MACConfirmation, macs));
+                Expect("ManagementServer client disconnect", () => client.SendClientDisconnectMessage(serverAddress));
+                Expect("ManagementClient server connect", () => server.SendServerConnectMessage(clientAddress));
+                Expect("ManagementClient syslog Bağlantı kuruldu", () => server.SendToClient(new StandartSyslog() { Message = "Bağlantı kuruldu" }));
+                Expect("ManagementClient audit 00AABBCCDDEE", () => server.SendAuditMessage(clientAddress, AuditType.MACConfirmation, "00AABBCCDDEE"));
+                Expect("ManagementClient server disconnect", () => server.SendServerDisconnectMessage(clientAddress));
+            }
+            finally
+            {
+                server.StopReceive();
+                client.StopReceive();
+            }
+        }
+
+        [Fact]
+        public void FrameWithWrongLengthIsReportedByServerAndIgnoredByClient()
+        {
+            Configurations.con.Language = "en";
+            var server = Start(serverAddress, ReceiverTypes.ManagementServer);
+            var client = Start(clientAddress, ReceiverTypes.ManagementClient);
+            var broken = new byte[] { (byte)MessageTypes.ServerConnectMessage, 9, 0, 0, 0, 1 };
+            try
+            {
+                using (var udp = new UdpClient())
+                {
+                    udp.Send(broken, broken.Length, "127.0.0.1", clientAddress.Port);
+                    broken[0] = (byte)MessageTypes.HearthBeatMessage;
+                    Expect("ManagementServer error Received data is broken.", () => udp.Send(broken, broken.Length, "127.0.0.1", serverAddress.Port));
+                }
+                Assert.Empty(events);
+            }
+            finally
+            {
+                server.StopReceive();
+                client.StopReceive();
+            }
+        }
+    }
+}
