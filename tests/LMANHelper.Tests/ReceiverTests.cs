@@ -97,9 +97,18 @@ namespace LMANHelper.Tests
 
     public class ManagementChannelTests
     {
-        readonly ConfigParameters.IPAndPort serverAddress = new ConfigParameters.IPAndPort() { IPAddress = "127.0.0.1", Port = 51601 };
-        readonly ConfigParameters.IPAndPort clientAddress = new ConfigParameters.IPAndPort() { IPAddress = "127.0.0.1", Port = 51602 };
+        readonly ConfigParameters.IPAndPort serverAddress, clientAddress;
         readonly BlockingCollection<string> events = new BlockingCollection<string>();
+
+        public ManagementChannelTests()
+        {
+            Configurations.con = Configurations.defaultConfig();
+            Configurations.con.Language = "en";
+            serverAddress = Configurations.con.UIServer;
+            serverAddress.Port = 51601;
+            clientAddress = Configurations.con.UIClient;
+            clientAddress.Port = 51602;
+        }
 
         UdpReceiver Start(ConfigParameters.IPAndPort address, ReceiverTypes type)
         {
@@ -126,8 +135,6 @@ namespace LMANHelper.Tests
         [Fact]
         public void ServiceAndUiExchangeFramedMessages()
         {
-            Configurations.con = Configurations.defaultConfig();
-            Configurations.con.UIClient = clientAddress;
             var server = Start(serverAddress, ReceiverTypes.ManagementServer);
             var client = Start(clientAddress, ReceiverTypes.ManagementClient);
             try
@@ -152,7 +159,6 @@ namespace LMANHelper.Tests
         [Fact]
         public void FrameWithWrongLengthIsReportedByServerAndIgnoredByClient()
         {
-            Configurations.con.Language = "en";
             var server = Start(serverAddress, ReceiverTypes.ManagementServer);
             var client = Start(clientAddress, ReceiverTypes.ManagementClient);
             var broken = new byte[] { (byte)MessageTypes.ServerConnectMessage, 9, 0, 0, 0, 1 };
