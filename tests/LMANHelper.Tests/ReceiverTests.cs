@@ -95,10 +95,11 @@ namespace LMANHelper.Tests
         }
     }
 
-    public class ManagementChannelTests
+    public class ManagementChannelTests : IDisposable
     {
         readonly ConfigParameters.IPAndPort serverAddress, clientAddress;
         readonly BlockingCollection<string> events = new BlockingCollection<string>();
+        readonly UdpReceiver server, client;
 
         public ManagementChannelTests()
         {
@@ -108,6 +109,14 @@ namespace LMANHelper.Tests
             serverAddress.Port = 51601;
             clientAddress = Configurations.con.UIClient;
             clientAddress.Port = 51602;
+            server = Start(serverAddress, ReceiverTypes.ManagementServer);
+            client = Start(clientAddress, ReceiverTypes.ManagementClient);
+        }
+
+        public void Dispose()
+        {
+            server.StopReceive();
+            client.StopReceive();
         }
 
         UdpReceiver Start(ConfigParameters.IPAndPort address, ReceiverTypes type)
@@ -135,48 +144,28 @@ namespace LMANHelper.Tests
         [Fact]
         public void ServiceAndUiExchangeFramedMessages()
         {
-            var server = Start(serverAddress, ReceiverTypes.ManagementServer);
-            var client = Start(clientAddress, ReceiverTypes.ManagementClient);
-            try
-            {
-                string macs = "00AABBCCDDEE" + Environment.NewLine + "112233445566";
-                Expect("ManagementServer client connect", () => client.SendClientConnectMessage(serverAddress));
-                Expect("ManagementServer heartbeat", () => client.SendHearthBeatMessage(serverAddress));
-                Expect("ManagementServer audit 00AABBCCDDEE,112233445566", () => client.SendAuditMessage(serverAddress, AuditType.MACConfirmation, macs));
-                Expect("ManagementServer client disconnect", () => client.SendClientDisconnectMessage(serverAddress));
-                Expect("ManagementClient server connect", () => server.SendServerConnectMessage(clientAddress));
-                Expect("ManagementClient syslog Bağlantı kuruldu", () => server.SendToClient(new StandartSyslog() { Message = "Bağlantı kuruldu" }));
-                Expect("ManagementClient audit 00AABBCCDDEE", () => server.SendAuditMessage(clientAddress, AuditType.MACConfirmation, "00AABBCCDDEE"));
-                Expect("ManagementClient server disconnect", () => server.SendServerDisconnectMessage(clientAddress));
-            }
-            finally
-            {
-                server.StopReceive();
-                client.StopReceive();
-            }
+            string macs = "00AABBCCDDEE" + Environment.NewLine + "112233445566";
+            Expect("ManagementServer client connect", () => client.SendClientConnectMessage(serverAddress));
+            Expect("ManagementServer heartbeat", () => client.SendHearthBeatMessage(serverAddress));
+            Expect("ManagementServer audit 00AABBCCDDEE,112233445566", () => client.SendAuditMessage(serverAddress, AuditType.MACConfirmation, macs));
+            Expect("ManagementServer client disconnect", () => client.SendClientDisconnectMessage(serverAddress));
+            Expect("ManagementClient server connect", () => server.SendServerConnectMessage(clientAddress));
+            Expect("ManagementClient syslog Bağlantı kuruldu", () => server.SendToClient(new StandartSyslog() { Message = "Bağlantı kuruldu" }));
+            Expect("ManagementClient audit 00AABBCCDDEE", () => server.SendAuditMessage(clientAddress, AuditType.MACConfirmation, "00AABBCCDDEE"));
+            Expect("ManagementClient server disconnect", () => server.SendServerDisconnectMessage(clientAddress));
         }
 
         [Fact]
         public void FrameWithWrongLengthIsReportedByServerAndIgnoredByClient()
         {
-            var server = Start(serverAddress, ReceiverTypes.ManagementServer);
-            var client = Start(clientAddress, ReceiverTypes.ManagementClient);
             var broken = new byte[] { (byte)MessageTypes.ServerConnectMessage, 9, 0, 0, 0, 1 };
-            try
+            using (var udp = new UdpClient())
             {
-                using (var udp = new UdpClient())
-                {
-                    udp.Send(broken, broken.Length, "127.0.0.1", clientAddress.Port);
-                    broken[0] = (byte)MessageTypes.HearthBeatMessage;
-                    Expect("ManagementServer error Received data is broken.", () => udp.Send(broken, broken.Length, "127.0.0.1", serverAddress.Port));
-                }
-                Assert.Empty(events);
+                udp.Send(broken, broken.Length, "127.0.0.1", clientAddress.Port);
+                broken[0] = (byte)MessageTypes.HearthBeatMessage;
+                Expect("ManagementServer error Received data is broken.", () => udp.Send(broken, broken.Length, "127.0.0.1", serverAddress.Port));
             }
-            finally
-            {
-                server.StopReceive();
-                client.StopReceive();
-            }
+            Assert.Empty(events);
         }
     }
 }
