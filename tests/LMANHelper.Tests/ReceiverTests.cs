@@ -11,21 +11,29 @@ using Xunit;
 
 namespace LMANHelper.Tests
 {
-    public class SourceReceiverTests
+    public class SourceReceiverTests : IDisposable
     {
         const int Port = 51600;
+        readonly BlockingCollection<StandartSyslog> received = new BlockingCollection<StandartSyslog>();
+        readonly ConfigParameters.IPAndPort source = new ConfigParameters.IPAndPort()
+            { ServerName = "router", IPAddress = "127.0.0.1", ServerBrand = "Draytek", ServerBrandModel = "" };
+        readonly UdpReceiver receiver;
 
-        static UdpReceiver StartSource(string brand, string model, BlockingCollection<StandartSyslog> received)
+        public SourceReceiverTests()
         {
             Configurations.con = Configurations.defaultConfig();
             Configurations.con.SyslogServerPort = Port;
-            Configurations.con.SourcesToListen.Add(new ConfigParameters.IPAndPort()
-                { ServerName = "router", IPAddress = "127.0.0.1", ServerBrand = brand, ServerBrandModel = model });
+            Configurations.con.Language = "en";
+            Configurations.con.SourcesToListen.Add(source);
             Helper.isStarted = true;
-            var receiver = new UdpReceiver(ReceiverTypes.Source);
+            receiver = new UdpReceiver(ReceiverTypes.Source);
             receiver.SyslogMessageReceived += (sender, message) => received.Add(message);
             receiver.StartReceive();
-            return receiver;
+        }
+
+        public void Dispose()
+        {
+            Assert.True(System.Threading.Tasks.Task.Run(() => receiver.StopReceive()).Wait(5000), "StopReceive did not return");
         }
 
         static void Send(string from, string line)
@@ -40,58 +48,39 @@ namespace LMANHelper.Tests
         [InlineData("Sundray", "Sundray NAC", "<134>user logged in", "user logged in")]
         public void ListedSenderIsParsedByItsBrandOrModel(string brand, string model, string line, string text)
         {
-            var received = new BlockingCollection<StandartSyslog>();
-            var receiver = StartSource(brand, model, received);
-            try
-            {
-                Send("127.0.0.1", line);
-                var message = Wait.Take(received);
-                Assert.Equal(new[] { "router", "127.0.0.1", text }, new[] { message.ServerName, message.ServerAddress, message.Message });
-            }
-            finally
-            {
-                receiver.StopReceive();
-            }
+            source.ServerBrand = brand;
+            source.ServerBrandModel = model;
+            Send("127.0.0.1", line);
+            var message = Wait.Take(received);
+            Assert.Equal(new[] { "router", "127.0.0.1", text }, new[] { message.ServerName, message.ServerAddress, message.Message });
         }
 
         [Fact]
         public void UnlistedSenderUnparsedLineAndStoppedServiceRaiseNothing()
         {
-            var received = new BlockingCollection<StandartSyslog>();
-            var receiver = StartSource("Draytek", "", received);
-            try
-            {
-                Configurations.con.Language = "en";
-                Send("127.0.0.2", "<134>Jan 12 10:11:12 Vigor: from elsewhere");
-                Send("127.0.0.1", "no priority here");
-                Wait.Until(() => File.ReadAllText(Configurations.AppMainPath + "\\ServerLog.txt")
-                    .Contains(MLangHelper.GetTranslate("MessageHandlerForSource_ParseUnsuccessfull") + "no priority here"));
-                Helper.isStarted = false;
-                Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: before start");
-                System.Threading.Thread.Sleep(500);
-                Helper.isStarted = true;
-                Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: after start");
-                Assert.Equal("after start", Wait.Take(received).Message);
-                Assert.Empty(received);
-            }
-            finally
-            {
-                receiver.StopReceive();
-            }
+            Send("127.0.0.2", "<134>Jan 12 10:11:12 Vigor: from elsewhere");
+            Send("127.0.0.1", "no priority here");
+            Wait.Until(() => File.ReadAllText(Configurations.AppMainPath + "\\ServerLog.txt")
+                .Contains(MLangHelper.GetTranslate("MessageHandlerForSource_ParseUnsuccessfull") + "no priority here"));
+            Helper.isStarted = false;
+            Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: before start");
+            System.Threading.Thread.Sleep(500);
+            Helper.isStarted = true;
+            Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: after start");
+            Assert.Equal("after start", Wait.Take(received).Message);
+            Assert.Empty(received);
         }
 
         [Fact]
         public void FullTimestampBufferKeepsMessagesFlowingAndStopReturns()
         {
-            var received = new BlockingCollection<StandartSyslog>();
-            var receiver = StartSource("Draytek", "", received);
             Configurations.con.TimeStampMaxLineCountForFile = 2;
             for (int i = 0; i < 6; i++)
             {
                 Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: line " + i);
                 Wait.Take(received);
             }
-            receiver.StopReceive();
+            // Dispose then stops the receiver and fails if StopReceive does not return.
         }
     }
 
