@@ -215,7 +215,7 @@ namespace LMANHelper
             string jsonfile = "";
             try
             {
-                StreamReader r = new StreamReader(Configurations.ConfigFileNameAndPath);
+                StreamReader r = new StreamReader(filePathAndName);
                 jsonfile = r.ReadToEnd();
 
                 r.Close();

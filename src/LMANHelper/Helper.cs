@@ -278,12 +278,13 @@ namespace LMANHelper
         }
 
         /// <summary>
-        /// Blocks with no timeout; if the service never reaches the status, the caller hangs.
+        /// Waits at most 30 seconds; a service that has not reached the status by then throws
+        /// System.ServiceProcess.TimeoutException to the caller.
         /// </summary>
         private static void waitForServiceStatus(ServiceControllerStatus status, string serviceName)
         {
             ServiceController sc = new ServiceController(serviceName);
-            sc.WaitForStatus(status);
+            sc.WaitForStatus(status, TimeSpan.FromSeconds(30));
         }
 
         private static ServiceControllerStatus getServiceStatus(string serviceName)
@@ -378,13 +379,13 @@ namespace LMANHelper
         }
 
         /// <summary>
-        /// Kills only the first process with that name. If none is running, ipLogProc is null and
-        /// reading Id throws.
+        /// Kills only the first process with that name; does nothing if none is running.
         /// </summary>
         public static void killService(string processName)
         {
             var ipLogProc = Process.GetProcessesByName(processName).FirstOrDefault();
-            Interaction.Shell("taskkill /f /pid " + ipLogProc.Id, AppWinStyle.Hide, true, -1);
+            if (ipLogProc != null)
+                Interaction.Shell("taskkill /f /pid " + ipLogProc.Id, AppWinStyle.Hide, true, -1);
         }
 
 

@@ -147,7 +147,8 @@ namespace LMANHelper
             String value;
             if (Registry.GetValue(Root + LMANRegKeyName, KeyRegValueName, null) != null)
             {
-                value = Registry.LocalMachine.OpenSubKey(LMANRegKeyName).GetValue(KeyRegValueName).ToString();
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LMANRegKeyName))
+                    value = key.GetValue(KeyRegValueName).ToString();
                 return DecryptFileString(value);
             }
             else
@@ -160,6 +161,7 @@ namespace LMANHelper
 
 
                 key.SetValue(KeyRegValueName, EncryptFileString(keystr));
+                key.Close();
 
 
                 return keystr;
@@ -171,7 +173,8 @@ namespace LMANHelper
             String value;
             if (Registry.GetValue(Root + LMANRegKeyName, IVRegValueName, null) != null)
             {
-                value = Registry.LocalMachine.OpenSubKey(LMANRegKeyName).GetValue(IVRegValueName).ToString();
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LMANRegKeyName))
+                    value = key.GetValue(IVRegValueName).ToString();
                 return DecryptFileString(value);
             }
             else
@@ -183,6 +186,7 @@ namespace LMANHelper
 
 
                 key.SetValue(IVRegValueName, EncryptFileString(keyIV));
+                key.Close();
 
 
                 return keyIV;

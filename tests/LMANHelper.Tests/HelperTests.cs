@@ -26,6 +26,14 @@ namespace LMANHelper.Tests
                 var message = new StandartSyslog() { Message = Guid.NewGuid().ToString(), PRI = 134 };
                 DatabaseHelper.InsertToDatabase(message);
                 Wait.Until(() => db.Table<StandartSyslog>().Count(m => m.Message == message.Message && m.PRI == 134) == 1);
+
+                string log = Configurations.AppMainPath + "\\ServerLog.txt";
+                Func<int> failures = () => File.Exists(log) ? File.ReadAllText(log).Split(new[] { "Kritik hata" }, StringSplitOptions.None).Length : 0;
+                int before = failures();
+                db.Execute("BEGIN EXCLUSIVE");
+                DatabaseHelper.InsertToDatabase(new StandartSyslog());
+                Wait.Until(() => failures() > before);
+                db.Execute("ROLLBACK");
             }
         }
 
@@ -118,6 +126,7 @@ namespace LMANHelper.Tests
                 Wait.Until(() => Process.GetProcessesByName("lman-sleeper").Length == 1);
                 Helper.killService("lman-sleeper");
                 Assert.True(sleeper.WaitForExit(5000));
+                Helper.killService("lman-sleeper");
             }
             finally
             {

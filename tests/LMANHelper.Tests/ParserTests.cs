@@ -21,8 +21,10 @@ namespace LMANHelper.Tests
         {
             Assert.Equal(new object[] { 134, 16, 6, "local use 0  (local0)", "Informational", "Jan 12 10:11:12", "WAN up" },
                 Fields(parser.ParseToStandartFormat_Draytek("<134>Jan 12 10:11:12 Vigor: WAN up")));
-            Assert.Equal(new object[] { 34, 4, 2, "security/authorization messages", "Critical", "Oct 11 22:14:15", "'su root' failed" },
-                Fields(parser.ParseToStandartFormat_RFC5424("<34>Oct 11 22:14:15 mymachine su: 'su root' failed")));
+            Assert.Equal(new object[] { 5, 0, 5, "kernel messages", "Notice", "Jan 12 10:11:13", "link down" },
+                Fields(parser.ParseToStandartFormat_Draytek("<5>Jan 12 10:11:13 Vigor: link down")));
+            Assert.Equal(new object[] { 165, 20, 5, "local use 4  (local4)", "Notice", "2003-10-11T22:14:15.003Z", "An application event" },
+                Fields(parser.ParseToStandartFormat_RFC5424("<165>1 2003-10-11T22:14:15.003Z mymachine evntslog - ID47 [exampleSDID@32473 iut=\"3\"] An application event")));
         }
 
         [Fact]

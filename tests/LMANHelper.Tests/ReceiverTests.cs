@@ -60,7 +60,7 @@ namespace LMANHelper.Tests
         {
             Send("127.0.0.2", "<134>Jan 12 10:11:12 Vigor: from elsewhere");
             Send("127.0.0.1", "no priority here");
-            Wait.Until(() => File.ReadAllText(Configurations.AppMainPath + "\\ServerLog.txt")
+            Wait.Until(() => File.Exists(Configurations.AppMainPath + "\\ServerLog.txt") && File.ReadAllText(Configurations.AppMainPath + "\\ServerLog.txt")
                 .Contains(MLangHelper.GetTranslate("MessageHandlerForSource_ParseUnsuccessfull") + "no priority here"));
             Helper.isStarted = false;
             Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: before start");

@@ -14,7 +14,7 @@ namespace LMANHelper.Database
         {
             try
             {
-                this.CreateTableAsync<StandartSyslog>();
+                this.CreateTableAsync<StandartSyslog>().Wait();
                 SysLogTable = new SysLogTable(this);
             }
             catch (Exception e)

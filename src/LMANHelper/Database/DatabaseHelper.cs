@@ -2,6 +2,7 @@ using LMANHelper.Parser;
 using SQLite;
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace LMANHelper.Database
 {
@@ -19,7 +20,7 @@ namespace LMANHelper.Database
         {
             try
             {
-                db.InsertAsync(sys);
+                db.InsertAsync(sys).ContinueWith(t => Helper.LogIt("Kritik hata : " + t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {

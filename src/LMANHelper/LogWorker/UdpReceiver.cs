@@ -87,7 +87,12 @@ namespace LMANHelper.LogWorker
 
             }
             catch (ObjectDisposedException e) { }
-            catch (SocketException s) { }
+            catch (SocketException s)
+            {
+                // A failed receive, such as a reset reported for an earlier send, is re-armed.
+                Helper.LogIt(this, s.ToString() + ip.ToString());
+                udp.BeginReceive(OnDataReceived, udp);
+            }
             catch (Exception e)
             {
                 Helper.LogIt(this, e.ToString() + ip.ToString());
@@ -116,15 +121,15 @@ namespace LMANHelper.LogWorker
         private void MessageHandlerForSource(ConfigParameters.IPAndPort ip, byte[] rawData)
         {
             var msgAsStr = System.Text.Encoding.ASCII.GetString(rawData);
-            strBuild.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "    " + ip.IPAddress.ToString() + "    " + msgAsStr);
 
             mut.WaitOne();
+            strBuild.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "    " + ip.IPAddress.ToString() + "    " + msgAsStr);
             if (strBuild.Count > Configurations.con.TimeStampMaxLineCountForFile)
                 WriteToFile();
             mut.ReleaseMutex();
 
 
-            StandartSyslog ss = new StandartSyslog();
+            StandartSyslog ss = null;
 
             if (ip.ServerBrand.ToLower() == "Sundray".ToLower())
             {

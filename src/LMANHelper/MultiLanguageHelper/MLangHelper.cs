@@ -56,9 +56,9 @@ namespace LMANHelper.MultiLanguageHelper
         }
 
         /// <summary>
-        /// Returns the en text for any language other than tr. If a node is missing, MoveToChild
-        /// fails without throwing and the navigator stays put, so an unknown key returns the text
-        /// of the last node reached, not null.
+        /// Returns the en text for any language other than tr, and null for an unknown key. If a
+        /// language node is missing, MoveToChild fails without throwing and the navigator stays
+        /// put, so the text of the key's node is returned.
         /// </summary>
         public static string GetTranslate(string str)
         {
@@ -75,7 +75,7 @@ namespace LMANHelper.MultiLanguageHelper
                 {
 
                     navigator.MoveToChild("root", "");
-                    navigator.MoveToChild(str, "");
+                    if (!navigator.MoveToChild(str, "")) return null;
                     navigator.MoveToChild("tr", "");
 
                     return navigator.Value;
@@ -84,7 +84,7 @@ namespace LMANHelper.MultiLanguageHelper
                 else if (Configurations.con.Language == "en")
                 {
                     navigator.MoveToChild("root", "");
-                    navigator.MoveToChild(str, "");
+                    if (!navigator.MoveToChild(str, "")) return null;
                     navigator.MoveToChild("en", "");
 
                     return navigator.Value;
@@ -93,7 +93,7 @@ namespace LMANHelper.MultiLanguageHelper
                 else
                 {
                     navigator.MoveToChild("root", "");
-                    navigator.MoveToChild(str, "");
+                    if (!navigator.MoveToChild(str, "")) return null;
                     navigator.MoveToChild("en", "");
 
                     return navigator.Value;

@@ -33,7 +33,7 @@ namespace LMANHelper.Parser
 
                 StandartSyslog sysmsg = new StandartSyslog();
 
-                string pattern_PRI = @"[^<]\d*[^>]";
+                string pattern_PRI = @"(?<=<)\d+(?=>)";
                 string pattern_RouterDateTime = @"[^>]\w*\s\d*\s\d*:\d*:\d*";
                 string pattern_Message = @": .+";
 
@@ -139,9 +139,11 @@ namespace LMANHelper.Parser
 
                 StandartSyslog sysmsg = new StandartSyslog();
 
-                string pattern_PRI = @"[^<]\d*[^>]";
-                string pattern_RouterDateTime = @"[^>]\w*\s\d*\s\d*:\d*:\d*";
-                string pattern_Message = @": .+";
+                string pattern_PRI = @"(?<=<)\d+(?=>)";
+                // "<PRI>VERSION TIMESTAMP HOSTNAME APP-NAME PROCID MSGID SD [MSG]", where SD is "-" or
+                // one or more "[...]" elements.
+                string pattern_RouterDateTime = @"(?<=^<\d{1,3}>\d{1,2} )\S+";
+                string pattern_Message = @"^<\d{1,3}>\d{1,2} (\S+ ){5}(-|(\[([^\]\\]|\\.)*\])+)( |$)";
 
 
                 Regex regex = new Regex(pattern_PRI);
@@ -165,7 +167,9 @@ namespace LMANHelper.Parser
 
                 regex = new Regex(pattern_Message);
                 match = regex.Match(rawData);
-                sysmsg.Message = match.Value.Remove(0, 2);
+                if (!match.Success)
+                    throw new FormatException("No RFC 5424 header");
+                sysmsg.Message = rawData.Substring(match.Length);
 
                 return sysmsg;
             }
@@ -178,7 +182,7 @@ namespace LMANHelper.Parser
 
         /// <summary>
         /// Expects comma fields date,level,?,message; fewer than 4 fields throws and returns null.
-        /// PRI values are set to 0 because the format carries none.
+        /// The message keeps its own commas. PRI values are set to 0 because the format carries none.
         /// </summary>
         public StandartSyslog ParseToStandartFormat_SundrayNAC(string rawData)
         {
@@ -186,7 +190,7 @@ namespace LMANHelper.Parser
             {
 
                 StandartSyslog sysmsg = new StandartSyslog();
-                string[] splittedStr = rawData.Split(',');
+                string[] splittedStr = rawData.Split(new[] { ',' }, 4);
 
                 sysmsg.PRI = 0;
                 sysmsg.Severity = 0;
@@ -222,7 +226,7 @@ namespace LMANHelper.Parser
                 StandartSyslog sysmsg = new StandartSyslog();
                 string[] splittedStr = rawData.Split('>');
 
-                string pattern_PRI = @"[^<]\d*[^>]";
+                string pattern_PRI = @"(?<=<)\d+(?=>)";
                 Regex regex = new Regex(pattern_PRI);
                 Match match = regex.Match(rawData);
 
