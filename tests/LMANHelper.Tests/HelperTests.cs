@@ -22,13 +22,12 @@ namespace LMANHelper.Tests
             DatabaseHelper.OpenDatabase();
             using (var db = new SQLiteConnection(Configurations.AppMainPath + "\\LMAN.db"))
             {
-                Wait.Until(() => db.GetTableInfo("StandartSyslog").Count > 0);
+                Assert.NotEmpty(db.GetTableInfo("StandartSyslog"));
                 var message = new StandartSyslog() { Message = Guid.NewGuid().ToString(), PRI = 134 };
                 DatabaseHelper.InsertToDatabase(message);
                 Wait.Until(() => db.Table<StandartSyslog>().Count(m => m.Message == message.Message && m.PRI == 134) == 1);
 
-                string log = Configurations.AppMainPath + "\\ServerLog.txt";
-                Func<int> failures = () => File.Exists(log) ? File.ReadAllText(log).Split(new[] { "Kritik hata" }, StringSplitOptions.None).Length : 0;
+                Func<int> failures = () => Wait.LogText().Split(new[] { "Kritik hata" }, StringSplitOptions.None).Length;
                 int before = failures();
                 db.Execute("BEGIN EXCLUSIVE");
                 DatabaseHelper.InsertToDatabase(new StandartSyslog());

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text;
 using LMANHelper.Parser;
@@ -56,7 +55,7 @@ namespace LMANHelper.Tests
         {
             var parse = typeof(Parser.Parser).GetMethod("ParseToStandartFormat_" + device);
             Assert.Null(parse.Invoke(parser, new object[] { line }));
-            Assert.Contains(line, File.ReadAllText(Configurations.AppMainPath + "\\ServerLog.txt"));
+            Assert.Contains(line, Wait.LogText());
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -60,7 +59,7 @@ namespace LMANHelper.Tests
         {
             Send("127.0.0.2", "<134>Jan 12 10:11:12 Vigor: from elsewhere");
             Send("127.0.0.1", "no priority here");
-            Wait.Until(() => File.Exists(Configurations.AppMainPath + "\\ServerLog.txt") && File.ReadAllText(Configurations.AppMainPath + "\\ServerLog.txt")
+            Wait.Until(() => Wait.LogText()
                 .Contains(MLangHelper.GetTranslate("MessageHandlerForSource_ParseUnsuccessfull") + "no priority here"));
             Helper.isStarted = false;
             Send("127.0.0.1", "<134>Jan 12 10:11:12 Vigor: before start");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -21,6 +22,15 @@ namespace LMANHelper.Tests
         {
             Assert.True(items.TryTake(out T item, 5000), "nothing arrived");
             return item;
+        }
+
+        /// <summary>
+        /// The text of ServerLog.txt, or "" before anything has been logged.
+        /// </summary>
+        public static string LogText()
+        {
+            string log = Configurations.AppMainPath + "\\ServerLog.txt";
+            return File.Exists(log) ? File.ReadAllText(log) : "";
         }
     }
 }

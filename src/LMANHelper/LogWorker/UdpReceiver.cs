@@ -91,7 +91,7 @@ namespace LMANHelper.LogWorker
             {
                 // A failed receive, such as a reset reported for an earlier send, is re-armed.
                 Helper.LogIt(this, s.ToString() + ip.ToString());
-                udp.BeginReceive(OnDataReceived, udp);
+                StartReceive();
             }
             catch (Exception e)
             {
