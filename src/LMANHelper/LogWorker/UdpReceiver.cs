@@ -39,19 +39,19 @@ namespace LMANHelper.LogWorker
         public event EventHandler ServerDisconnectMessageReceived;
         public event EventHandler<string> ErrorMessage;
         public event EventHandler<byte[]> AuditMessageReceived;
-        private List<string> strBuild = new List<string>();
+        private List<string> pendingLines = new List<string>();
         private System.Threading.Mutex mut = new System.Threading.Mutex();
 
         public UdpReceiver(ConfigParameters.IPAndPort ipAndPort, ReceiverTypes rec)
         {
-            Port = Convert.ToInt32(ipAndPort.Port);
+            Port = ipAndPort.Port;
             this.recType = rec;
             udp = new UdpClient(Port);
         }
 
         public UdpReceiver(ReceiverTypes rec)
         {
-            Port = Convert.ToInt32(Configurations.con.SyslogServerPort);
+            Port = Configurations.con.SyslogServerPort;
             this.recType = rec;
             udp = new UdpClient(Port);
         }
@@ -86,7 +86,7 @@ namespace LMANHelper.LogWorker
                 }
 
             }
-            catch (ObjectDisposedException e) { }
+            catch (ObjectDisposedException) { }
             catch (SocketException s)
             {
                 // A failed receive, such as a reset reported for an earlier send, is re-armed.
@@ -123,8 +123,8 @@ namespace LMANHelper.LogWorker
             var msgAsStr = System.Text.Encoding.ASCII.GetString(rawData);
 
             mut.WaitOne();
-            strBuild.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "    " + ip.IPAddress.ToString() + "    " + msgAsStr);
-            if (strBuild.Count > Configurations.con.TimeStampMaxLineCountForFile)
+            pendingLines.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "    " + ip.IPAddress + "    " + msgAsStr);
+            if (pendingLines.Count > Configurations.con.TimeStampMaxLineCountForFile)
                 WriteToFile();
             mut.ReleaseMutex();
 
@@ -176,8 +176,8 @@ namespace LMANHelper.LogWorker
                     byte[] tmpMsg = new byte[rawData.Length - 5];
                     Buffer.BlockCopy(rawData, 5, tmpMsg, 0, length);
 
-                    StandartSyslog slag = parser.DeserializeSyslogFromByteArray(tmpMsg);
-                    SyslogMessageReceived?.Invoke(this, slag);
+                    StandartSyslog syslog = parser.DeserializeSyslogFromByteArray(tmpMsg);
+                    SyslogMessageReceived?.Invoke(this, syslog);
                 }
 
                 if (msgtype == (byte)MessageTypes.AuditMessage)
@@ -255,16 +255,16 @@ namespace LMANHelper.LogWorker
 
                 var path = "Archive_" + DateTime.Now.ToString(Configurations.con.TimeStampLogFilePattern) + ".txt";
 
-                if (strBuild.Count >= Configurations.con.TimeStampMaxLineCountForFile)
+                if (pendingLines.Count >= Configurations.con.TimeStampMaxLineCountForFile)
                 {
-                    System.IO.File.WriteAllLines(Configurations.con.TimeStampLogFilePath + path, strBuild.GetRange(0, Configurations.con.TimeStampMaxLineCountForFile).ToArray());
-                    strBuild.RemoveRange(0, Configurations.con.TimeStampMaxLineCountForFile);
+                    System.IO.File.WriteAllLines(Configurations.con.TimeStampLogFilePath + path, pendingLines.GetRange(0, Configurations.con.TimeStampMaxLineCountForFile).ToArray());
+                    pendingLines.RemoveRange(0, Configurations.con.TimeStampMaxLineCountForFile);
                 }
 
                 else
                 {
-                    System.IO.File.WriteAllLines(Configurations.con.TimeStampLogFilePath + path, strBuild.ToArray());
-                    strBuild.Clear();
+                    System.IO.File.WriteAllLines(Configurations.con.TimeStampLogFilePath + path, pendingLines.ToArray());
+                    pendingLines.Clear();
                 }
 
                 Helper.startService("IpLogImzalayici");
@@ -304,24 +304,24 @@ namespace LMANHelper.LogWorker
 
         public void SendToClient(StandartSyslog log)
         {
-            List<byte> rm = new List<byte>();
+            List<byte> packetBytes = new List<byte>();
 
             byte msgtype = (byte)MessageTypes.StandartSyslogMessage;
 
-            var ss = parser.SerializeSyslogMessage(log);
+            var json = parser.SerializeSyslogMessage(log);
 
 
-            byte[] rawData = System.Text.Encoding.UTF8.GetBytes(ss);
+            byte[] rawData = System.Text.Encoding.UTF8.GetBytes(json);
 
             byte[] count = BitConverter.GetBytes(rawData.Length);
 
-            rm.Add(msgtype);
-            rm.AddRange(count);
+            packetBytes.Add(msgtype);
+            packetBytes.AddRange(count);
 
-            rm.AddRange(rawData);
+            packetBytes.AddRange(rawData);
 
-            var packetArr = rm.ToArray();
-            rm.Clear();
+            var packetArr = packetBytes.ToArray();
+            packetBytes.Clear();
 
             try
             {
@@ -336,7 +336,7 @@ namespace LMANHelper.LogWorker
 
         public void StopReceive()
         {
-            if (strBuild.Count > 0) //eger dosyaya kaydedilmemis dataya karisirsa kaydettiriyoruz..
+            if (pendingLines.Count > 0) //eger dosyaya kaydedilmemis dataya karisirsa kaydettiriyoruz..
             {
                 mut.WaitOne();
                 WriteToFile();
@@ -347,16 +347,16 @@ namespace LMANHelper.LogWorker
 
         public void SendClientConnectMessage(ConfigParameters.IPAndPort serverAddress)
         {
-            List<byte> rm = new List<byte>();
+            List<byte> packetBytes = new List<byte>();
 
             byte msgtype = (byte)MessageTypes.ClientConnectMessage;
 
             byte[] count = BitConverter.GetBytes(1);
-            rm.Add(msgtype);
-            rm.AddRange(count);
-            rm.Add(msgtype);
+            packetBytes.Add(msgtype);
+            packetBytes.AddRange(count);
+            packetBytes.Add(msgtype);
 
-            var packetArr = rm.ToArray();
+            var packetArr = packetBytes.ToArray();
 
             try
             {
@@ -371,16 +371,16 @@ namespace LMANHelper.LogWorker
         }
         public void SendClientDisconnectMessage(ConfigParameters.IPAndPort serverAddress)
         {
-            List<byte> rm = new List<byte>();
+            List<byte> packetBytes = new List<byte>();
 
             byte msgtype = (byte)MessageTypes.ClientDisconnectMessage;
 
             byte[] count = BitConverter.GetBytes(1);
-            rm.Add(msgtype);
-            rm.AddRange(count);
-            rm.Add(msgtype);
+            packetBytes.Add(msgtype);
+            packetBytes.AddRange(count);
+            packetBytes.Add(msgtype);
 
-            var packetArr = rm.ToArray();
+            var packetArr = packetBytes.ToArray();
 
             try
             {
@@ -394,16 +394,16 @@ namespace LMANHelper.LogWorker
         }
         public void SendServerConnectMessage(ConfigParameters.IPAndPort clientAddress)
         {
-            List<byte> rm = new List<byte>();
+            List<byte> packetBytes = new List<byte>();
 
             byte msgtype = (byte)MessageTypes.ServerConnectMessage;
 
             byte[] count = BitConverter.GetBytes(1);
-            rm.Add(msgtype);
-            rm.AddRange(count);
-            rm.Add(msgtype);
+            packetBytes.Add(msgtype);
+            packetBytes.AddRange(count);
+            packetBytes.Add(msgtype);
 
-            var packetArr = rm.ToArray();
+            var packetArr = packetBytes.ToArray();
 
             try
             {
@@ -417,16 +417,16 @@ namespace LMANHelper.LogWorker
         }
         public void SendServerDisconnectMessage(ConfigParameters.IPAndPort clientAddress)
         {
-            List<byte> rm = new List<byte>();
+            List<byte> packetBytes = new List<byte>();
 
             byte msgtype = (byte)MessageTypes.ServerDisconnectMessage;
 
             byte[] count = BitConverter.GetBytes(1);
-            rm.Add(msgtype);
-            rm.AddRange(count);
-            rm.Add(msgtype);
+            packetBytes.Add(msgtype);
+            packetBytes.AddRange(count);
+            packetBytes.Add(msgtype);
 
-            var packetArr = rm.ToArray();
+            var packetArr = packetBytes.ToArray();
 
             try
             {
@@ -440,16 +440,16 @@ namespace LMANHelper.LogWorker
         }
         public void SendHearthBeatMessage(ConfigParameters.IPAndPort clientAddress)
         {
-            List<byte> rm = new List<byte>();
+            List<byte> packetBytes = new List<byte>();
 
             byte msgtype = (byte)MessageTypes.HearthBeatMessage;
 
             byte[] count = BitConverter.GetBytes(1);
-            rm.Add(msgtype);
-            rm.AddRange(count);
-            rm.Add(msgtype);
+            packetBytes.Add(msgtype);
+            packetBytes.AddRange(count);
+            packetBytes.Add(msgtype);
 
-            var packetArr = rm.ToArray();
+            var packetArr = packetBytes.ToArray();
 
             try
             {
@@ -464,7 +464,7 @@ namespace LMANHelper.LogWorker
 
         public void SendAuditMessage(ConfigParameters.IPAndPort client, AuditType audit, string auditMessage)
         {
-            List<byte> rm = new List<byte>();
+            List<byte> packetBytes = new List<byte>();
 
             string msgAsString = "null";
             if (audit == AuditType.MACConfirmation) //eger client MAC'ını confirm ediyorsa
@@ -478,12 +478,12 @@ namespace LMANHelper.LogWorker
             byte[] msgLength = BitConverter.GetBytes(msgAsBytes.Length + 1);
             byte auditType = (byte)AuditType.MACConfirmation;
 
-            rm.Add(msgType);
-            rm.AddRange(msgLength);
-            rm.Add(auditType);
-            rm.AddRange(msgAsBytes);
+            packetBytes.Add(msgType);
+            packetBytes.AddRange(msgLength);
+            packetBytes.Add(auditType);
+            packetBytes.AddRange(msgAsBytes);
 
-            var packet = rm.ToArray();
+            var packet = packetBytes.ToArray();
 
             try
             {
