@@ -16,7 +16,7 @@ namespace LMANHelper
         String LMANRegKeyName = @"SOFTWARE\Calvenex\LMAN";
         String KeyRegValueName = @"Key";
         String IVRegValueName = @"IV";
-        AesManaged rm = new AesManaged();
+        AesManaged aes = new AesManaged();
 
 
         /// <summary>
@@ -26,11 +26,11 @@ namespace LMANHelper
         /// </summary>
         public Security()
         {
-            rm.Key = Helper.GetStringToBytes(ReadKeyFromRegedit());
-            rm.IV = Helper.GetStringToBytes(ReadIVFromRegedit());
+            aes.Key = Helper.GetStringToBytes(ReadKeyFromRegedit());
+            aes.IV = Helper.GetStringToBytes(ReadIVFromRegedit());
 
-            encryptor = rm.CreateEncryptor();
-            decryptor = rm.CreateDecryptor();
+            encryptor = aes.CreateEncryptor();
+            decryptor = aes.CreateDecryptor();
 
         }
 
@@ -43,11 +43,11 @@ namespace LMANHelper
         public Security(string key, string iv)
         {
 
-            rm.Key = Helper.GetStringToBytes(key);
-            rm.IV = Helper.GetStringToBytes(iv);
+            aes.Key = Helper.GetStringToBytes(key);
+            aes.IV = Helper.GetStringToBytes(iv);
 
-            encryptor = rm.CreateEncryptor();
-            decryptor = rm.CreateDecryptor();
+            encryptor = aes.CreateEncryptor();
+            decryptor = aes.CreateDecryptor();
 
 
 
@@ -154,10 +154,10 @@ namespace LMANHelper
             else
             {
 
-                // The newly generated key is returned and also stays in rm.Key.
+                // The newly generated key is returned and also stays in aes.Key.
                 RegistryKey key = Registry.LocalMachine.CreateSubKey(LMANRegKeyName);
-                rm.GenerateKey();
-                String keystr = Helper.GetBytesToString(rm.Key);
+                aes.GenerateKey();
+                String keystr = Helper.GetBytesToString(aes.Key);
 
 
                 key.SetValue(KeyRegValueName, EncryptFileString(keystr));
@@ -181,8 +181,8 @@ namespace LMANHelper
             {
 
                 RegistryKey key = Registry.LocalMachine.CreateSubKey(LMANRegKeyName);
-                rm.GenerateIV();
-                String keyIV = Helper.GetBytesToString(rm.IV);
+                aes.GenerateIV();
+                String keyIV = Helper.GetBytesToString(aes.IV);
 
 
                 key.SetValue(IVRegValueName, EncryptFileString(keyIV));
