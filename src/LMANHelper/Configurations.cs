@@ -118,8 +118,8 @@ namespace LMANHelper
             if (File.Exists(ConfigFileNameAndPath))
             {
                 // If reading fails, ReadFileStream returns an empty string instead of throwing.
-                string jsonstr = ReadFileStream(ConfigFileNameAndPath);
-                string decrypted = sec.DecryptFileString(jsonstr);
+                string fileText = ReadFileStream(ConfigFileNameAndPath);
+                string decrypted = sec.DecryptFileString(fileText);
 
                 // If decryption yields nothing, con keeps its current value and the file is not
                 // rewritten.

@@ -301,16 +301,16 @@ namespace LMANHelper
         /// </summary>
         public static void LogIt(string str)
         {
-            string a = "";
-            a = a + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " : ";
-            a = a + str + Environment.NewLine;
+            string line = "";
+            line = line + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " : ";
+            line = line + str + Environment.NewLine;
 
             // The release sits in finally, so an IO failure cannot leave the mutex held and block
             // later log calls.
             mut.WaitOne();
             try
             {
-                File.AppendAllText(Configurations.AppMainPath + "\\ServerLog.txt", a);
+                File.AppendAllText(Configurations.AppMainPath + "\\ServerLog.txt", line);
             }
             finally
             {
@@ -324,11 +324,11 @@ namespace LMANHelper
         /// </summary>
         public static void LogIt(Object obj, string str)
         {
-            string a = "";
-            a = a + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " : ";
-            a = a + obj.GetType().AssemblyQualifiedName + str + Environment.NewLine;
+            string line = "";
+            line = line + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " : ";
+            line = line + obj.GetType().AssemblyQualifiedName + str + Environment.NewLine;
 
-            File.AppendAllText(Configurations.AppMainPath + "\\ServerLog.txt", a);
+            File.AppendAllText(Configurations.AppMainPath + "\\ServerLog.txt", line);
         }
 
         /// <summary>
@@ -383,9 +383,9 @@ namespace LMANHelper
         /// </summary>
         public static void killService(string processName)
         {
-            var ipLogProc = Process.GetProcessesByName(processName).FirstOrDefault();
-            if (ipLogProc != null)
-                Interaction.Shell("taskkill /f /pid " + ipLogProc.Id, AppWinStyle.Hide, true, -1);
+            var process = Process.GetProcessesByName(processName).FirstOrDefault();
+            if (process != null)
+                Interaction.Shell("taskkill /f /pid " + process.Id, AppWinStyle.Hide, true, -1);
         }
 
 
@@ -441,8 +441,7 @@ namespace LMANHelper
         /// </summary>
         public static byte[] GetStringToBytes(string value)
         {
-            System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary SoapHexBinary = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(value);
-            return SoapHexBinary.Value;
+            return System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(value).Value;
         }
 
         public static string GetBytesToString(byte[] value)
@@ -486,9 +485,9 @@ namespace LMANHelper
 
                 List<string> files = new List<string>();
 
-                var file = Directory.GetFiles(lastHourFolder).Where(s => s.EndsWith(".txt") || s.EndsWith(".imza")).ToArray();
-                if (file != null && file.Length > 0)
-                    files.AddRange(file);
+                var logFiles = Directory.GetFiles(lastHourFolder).Where(s => s.EndsWith(".txt") || s.EndsWith(".imza")).ToArray();
+                if (logFiles != null && logFiles.Length > 0)
+                    files.AddRange(logFiles);
 
 
                 if (files.Count > 0)

@@ -122,9 +122,9 @@ namespace LMANHelper.Parser
         /// </summary>
         private string hsp500_pri(string raw)
         {
-            string _new = raw.Remove(0, 1);
+            string rest = raw.Remove(0, 1);
 
-            return _new.Remove(_new.IndexOf('>'));
+            return rest.Remove(rest.IndexOf('>'));
         }
 
         private string hsp500_date(string date, string time)
